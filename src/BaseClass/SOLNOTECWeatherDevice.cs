@@ -86,7 +86,7 @@ namespace SOLNOTEC.BaseClass
 
     /// <summary>
     /// Groups whose has* flag is false print as N/A instead of zero readings. Humidity is formatted
-    /// with a degree sign, and the Conditions slot holds the lightning count/distance and the
+    /// as a percentage, and the Conditions slot holds the lightning count/distance and the
     /// forecast count rather than the conditions text.
     /// </summary>
     public override string ToString()
@@ -94,7 +94,7 @@ namespace SOLNOTEC.BaseClass
       // ID, Name, temperature and humidity with their has* flags come from the sensor base class.
       return "[Weather ID: " + ID + ", Name: " + Name +
                         ", Temperature: " + (hasTemperature ? $"{temperature:f1}°" : "N/A") +
-                        ", Humidity: " + (hasHumidity ? $"{humidity:f1}°" : "N/A") +
+                        ", Humidity: " + (hasHumidity ? $"{humidity:f1}%" : "N/A") +
                         ", Wind: " + (hasWind ? $"{windSpeed:f1}kph {windGust:f1}kph {windDirection} degs" : "N/A") +
                         ", Rain: " + (hasRain ? $"{isRaining}/{rainToday:f1}mm" : "N/A") +
                         ", Conditions: " + $"{(hasLightning ? $"{lightningCount}/{lightningDistance}km" : "N/A")}, {forecast.Count}]";
