@@ -60,3 +60,24 @@ namespace SOLNOTEC.Devices
     public string RETURNCODE { get => _RETURNCODE; set => _RETURNCODE = value; }
   }
 }
+
+namespace SOLNOTEC.Devices
+{
+  /// <summary>
+  /// One item of info.cgi's VERSION list: the station's build and the ids of its relays.
+  /// </summary>
+  public class DoorBirdVersion
+  {
+    private string _BUILD_NUMBER;
+    private List<string> _RELAYS;
+
+    public DoorBirdVersion()
+    {
+    }
+
+    [JsonProperty("BUILD_NUMBER")]
+    public string BUILD_NUMBER { get => _BUILD_NUMBER; set => _BUILD_NUMBER = value; }
+    [JsonProperty("RELAYS")]
+    public List<string> RELAYS { get => _RELAYS; set => _RELAYS = value; }
+  }
+}

@@ -157,6 +157,7 @@ namespace SOLNOTEC.SDK.DoorBird.Relay
 							Device.Dispose();
 							Device.Properties=ns;
 							Device.Connect();
+							doorBird.Link(xhost,xusr,xpwd);
 						}
 						Abort(false);
 					}
