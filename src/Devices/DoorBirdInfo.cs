@@ -59,10 +59,7 @@ namespace SOLNOTEC.Devices
     [JsonProperty("RETURNCODE")]
     public string RETURNCODE { get => _RETURNCODE; set => _RETURNCODE = value; }
   }
-}
 
-namespace SOLNOTEC.Devices
-{
   /// <summary>
   /// One item of info.cgi's VERSION list: the station's build and the ids of its relays.
   /// </summary>
