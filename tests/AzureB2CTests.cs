@@ -5,6 +5,7 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Security.Cryptography.X509Certificates;
 using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Http;
 using SOLNOTEC.Support;
 using Stubs;
 using Xunit;
@@ -93,6 +94,18 @@ namespace SOLNOTEC.Tests
             b2c = client("secret", "unknown");
             Assert.NotEmpty(b2c.access());
             Assert.Equal(new[] { "token refresh_token refused", "token authorization_code granted" }, grants().Skip(2));
+        }
+
+        [Fact]
+        public void AnAbsoluteExpiresOnIsCountedFromNow()
+        {
+            portal.StopAsync().Wait();
+            long expiresOn = DateTimeOffset.UtcNow.ToUnixTimeSeconds() + 3600;
+            portal = Servers.Start(0, log.Enqueue, app => app.MapPost("/tenant/B2C_1_signin/oauth2/v2.0/token",
+                () => Results.Text("{\"access_token\":\"opaque\",\"expires_on\":" + expiresOn + "}", "application/json")));
+            var b2c = client("secret", "saved");
+            Assert.Equal("opaque", b2c.access());
+            Assert.InRange((b2c.expires - DateTime.UtcNow).TotalSeconds, 3500, 3541);
         }
 
         [Fact]

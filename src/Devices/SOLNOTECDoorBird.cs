@@ -48,8 +48,12 @@ namespace SOLNOTEC.Devices
       _polling?.Dispose();
       _polling = null;
 
-      _http?.Dispose();
-      _http = null;
+      // Under the lock, so a pulse or poll already running finishes on the client first.
+      lock (_httpLock)
+      {
+        _http?.Dispose();
+        _http = null;
+      }
 
       base.Dispose();
     } // Dispose

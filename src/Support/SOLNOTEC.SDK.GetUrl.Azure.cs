@@ -334,9 +334,10 @@ namespace SOLNOTEC.Support
             // The payload exp claim wins over expires_in; the 60 seconds taken off it renews a
             // token a minute before the portal would reject it.
             long ex = (long?)pClaims["exp"] ?? 0;
-            // Without exp, the lifetime comes from expires_in or expires_on, else 3600; for
-            // example 3600 gives an expiry 3540 seconds ahead, and never less than 60.
-            int ttl = (int?)j["expires_in"] ?? (int?)j["expires_on"] ?? 3600;
+            // Without exp, the lifetime comes from expires_in, else from the absolute expires_on
+            // time less now, else 3600; for example 3600 gives an expiry 3540 seconds ahead, and
+            // never less than 60.
+            int ttl = (int?)j["expires_in"] ?? (int?)((long?)j["expires_on"] - DateTimeOffset.UtcNow.ToUnixTimeSeconds()) ?? 3600;
             if (ex > 0)
             {
                 expires = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddSeconds(ex - 60);

@@ -25,7 +25,7 @@ namespace Stubs
         /// <summary>The port a started stand-in listens on.</summary>
         public static int Port(WebApplication app) => new Uri(app.Urls.First()).Port;
 
-        internal static WebApplication Start(int port, Action<string> log, Action<WebApplication> map)
+        public static WebApplication Start(int port, Action<string> log, Action<WebApplication> map)
         {
             var builder = WebApplication.CreateSlimBuilder();
             builder.Logging.ClearProviders();

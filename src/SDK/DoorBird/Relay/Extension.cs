@@ -153,6 +153,11 @@ namespace SOLNOTEC.SDK.DoorBird.Relay
 						// while the device is being replaced.
 						lock(deviceLock)
 						{
+							// A reconnect still queued when the extension is disposed is dropped.
+							if(isDisposed)
+							{
+								return;
+							}
 							Device.Disconnect();
 							Device.Dispose();
 							Device.Properties=ns;
