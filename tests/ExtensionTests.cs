@@ -67,7 +67,7 @@ namespace SOLNOTEC.Tests
         public void GeneralStepChecksTheLoginAndConnectsOnce()
         {
             ConfigurationItemErrors errors = apply(0, false, host, "admin", "wrong");
-            Assert.Equal(new[] { nd._extensionPassword_N3, nd._extensionUsername_N2 }, errors.Keys.OrderBy(key => key));
+            Assert.Equal(new[] { CPLLCSDKConfigurationValues.cExtensionPassword, CPLLCSDKConfigurationValues.cExtensionUsername }, errors.Keys.OrderBy(key => key));
             Assert.NotNull(apply(0, true, host, "admin", ""));
             Assert.Null(apply(0, false, "", "admin", "secret"));
             Assert.Equal(1, infoRequests());
@@ -134,9 +134,9 @@ namespace SOLNOTEC.Tests
             var modes = new CPLLCSDKDeviceListInterlock(extension, new SOLNOTECListButtonsDevice { Name = "Modes" }, "Mode", 3);
             modes.Parameters = new[] { "description", "type", "id" };
             modes.establishProperties();
-            extension.nd.setString("Mode1", "Day,mode,1");
-            extension.nd.setString("Mode2", "Night,mode,2");
-            extension.nd.setString("Mode3", "Away,mode,3");
+            extension.Values.setString("Mode1", "Day,mode,1");
+            extension.Values.setString("Mode2", "Night,mode,2");
+            extension.Values.setString("Mode3", "Away,mode,3");
             modes.Link();
             Assert.Equal("", modes.Current);
 

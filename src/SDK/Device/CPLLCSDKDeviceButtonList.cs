@@ -92,7 +92,7 @@ namespace SOLNOTEC.SDK.Device
 
             for (int b = 0; b < _values.Length; b++)
             {
-                string value = (Extension.nd.getString(itemId(b)) ?? String.Empty).Trim();
+                string value = (Extension.Values.getString(itemId(b)) ?? String.Empty).Trim();
                 _values[b] = value == String.Empty ? new string[0] : Array.ConvertAll(value.Split(new[] { ',' }, Parameters.Length), S => S.Trim());
             }
         } // RetrieveAttributes

@@ -9,7 +9,7 @@ namespace SOLNOTEC.SDK.Device
     /// </summary>
     public interface ICPLLCOwner
     {
-        nd nd { get; }
+        CPLLCSDKConfigurationValues Values { get; }
         CPLLCSDKDeviceSettings Settings { get; }
         DataDrivenConfigurationController Configuration { get; }
         void SetCommand(string id, Action command);

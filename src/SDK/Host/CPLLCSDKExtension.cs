@@ -25,7 +25,7 @@ namespace SOLNOTEC.SDK.Host
 
         private readonly SOLNOTECBaseDevice _Device;
         private readonly CPLLCSDKDeviceSettings _Settings;
-        private readonly nd _nd;
+        private readonly CPLLCSDKConfigurationValues _Values;
         private readonly string _Name;
         /// <summary>
         /// Errors of the configuration pass by item id; each pass starts it empty.
@@ -40,15 +40,15 @@ namespace SOLNOTEC.SDK.Host
             _Device = device;
             _Settings = settings;
             _Name = name;
-            _nd = new nd(settings);
+            _Values = new CPLLCSDKConfigurationValues(settings);
             _isTesting = args.Debugging;
             onConsole = _isTesting ? toConsole : (Action<string>)null;
-            Configuration.AddStep(Resources.GeneralDeviceConfigurationStepId, ApplyConfigurationItems, nd._extensionHost_N1, nd._extensionUsername_N2, nd._extensionPassword_N3);
+            Configuration.AddStep(Resources.GeneralDeviceConfigurationStepId, ApplyConfigurationItems, CPLLCSDKConfigurationValues.cExtensionHost, CPLLCSDKConfigurationValues.cExtensionUsername, CPLLCSDKConfigurationValues.cExtensionPassword);
         }
 
         public SOLNOTECBaseDevice Device { get => _Device; }
         public CPLLCSDKDeviceSettings Settings { get => _Settings; }
-        public nd nd { get => _nd; }
+        public CPLLCSDKConfigurationValues Values { get => _Values; }
         public Dictionary<string, string> eDict { get => _eDict; }
         /// <summary>Whether debug mode is on: console lines reach the host only then.</summary>
         public bool isTesting { get => _isTesting; }
@@ -94,8 +94,8 @@ namespace SOLNOTEC.SDK.Host
         } // onUpdate
 
         /// <summary>
-        /// Keeps the step's values where nd.getString reads them; the errors the pass collects in
-        /// eDict go back to the host through handleApplyConfigurationItemsReturn.
+        /// Keeps the step's values where Values.getString reads them; the errors the pass collects
+        /// in eDict go back to the host through handleApplyConfigurationItemsReturn.
         /// </summary>
         protected virtual ConfigurationItemErrors ApplyConfigurationItems(DataDrivenConfigurationController.ApplyConfigurationAction action, string stepId, IDictionary<string, DriverEntityValue?> values)
         {
@@ -104,7 +104,7 @@ namespace SOLNOTEC.SDK.Host
             lock (_eDict)
                 _eDict.Clear();
             foreach (var value in values)
-                nd.setString(value.Key, value.Value?.Value?.ToString());
+                Values.setString(value.Key, value.Value?.Value?.ToString());
             return handleApplyConfigurationItemsReturn();
         } // ApplyConfigurationItems
 
@@ -124,15 +124,15 @@ namespace SOLNOTEC.SDK.Host
         {
             onConsole?.Invoke("CPLLCSDKExtension.invalidIPAddress");
 
-            report(nd._extensionHost_N1, cInvalidIPAddress);
+            report(CPLLCSDKConfigurationValues.cExtensionHost, cInvalidIPAddress);
         } // invalidIPAddress
 
         public void invalidUsernamePassword()
         {
             onConsole?.Invoke("CPLLCSDKExtension.invalidUsernamePassword");
 
-            report(nd._extensionUsername_N2, Resources.login_error_invalid_username_password);
-            report(nd._extensionPassword_N3, Resources.login_error_invalid_username_password);
+            report(CPLLCSDKConfigurationValues.cExtensionUsername, Resources.login_error_invalid_username_password);
+            report(CPLLCSDKConfigurationValues.cExtensionPassword, Resources.login_error_invalid_username_password);
         } // invalidUsernamePassword
 
         /// <summary>An error on a configuration item: in the pass's errors, and in the log.</summary>

@@ -117,9 +117,9 @@ namespace SOLNOTEC.SDK.DoorBird.Relay
 			onConsole?.Invoke(Resources.startDeviceSocket);
 			try
 			{
-				string xhost=nd.getString(nd._extensionHost_N1)?.Trim()??String.Empty;
-				string xusr=nd.getString(nd._extensionUsername_N2)?.Trim()??String.Empty;
-				string xpwd=nd.getString(nd._extensionPassword_N3)??String.Empty;
+				string xhost=Values.getString(CPLLCSDKConfigurationValues.cExtensionHost)?.Trim()??String.Empty;
+				string xusr=Values.getString(CPLLCSDKConfigurationValues.cExtensionUsername)?.Trim()??String.Empty;
+				string xpwd=Values.getString(CPLLCSDKConfigurationValues.cExtensionPassword)??String.Empty;
 				string cx=xhost+Resources.dash+xusr+Resources.dash+xpwd;
 				// With an empty host there is nothing to connect to; after Dispose no new
 				// connection may be started.
@@ -252,7 +252,7 @@ namespace SOLNOTEC.SDK.DoorBird.Relay
 		private bool checkLogin()
 		{
 			onConsole?.Invoke(Resources.device_socket_check);
-			bool? r=doorBird.checkLogin(nd.getString(nd._extensionHost_N1),nd.getString(nd._extensionUsername_N2),nd.getString(nd._extensionPassword_N3));
+			bool? r=doorBird.checkLogin(Values.getString(CPLLCSDKConfigurationValues.cExtensionHost),Values.getString(CPLLCSDKConfigurationValues.cExtensionUsername),Values.getString(CPLLCSDKConfigurationValues.cExtensionPassword));
 			// checkLogin on the station returns a three-way result. Only an explicit false counts
 			// as a failed login; null (no answer) is not reported as bad credentials.
 			bool r2=r==false && r!=null;

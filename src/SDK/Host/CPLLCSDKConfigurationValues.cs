@@ -6,19 +6,19 @@ namespace SOLNOTEC.SDK.Host
     /// The extension's configured values by item id; the connection items start at the settings'
     /// defaults.
     /// </summary>
-    public class nd
+    public class CPLLCSDKConfigurationValues
     {
-        public const string _extensionHost_N1 = "extensionHost";
-        public const string _extensionUsername_N2 = "extensionUsername";
-        public const string _extensionPassword_N3 = "extensionPassword";
+        public const string cExtensionHost = "extensionHost";
+        public const string cExtensionUsername = "extensionUsername";
+        public const string cExtensionPassword = "extensionPassword";
 
         private readonly Dictionary<string, string> _values = new Dictionary<string, string>();
 
-        public nd(CPLLCSDKDeviceSettings settings)
+        public CPLLCSDKConfigurationValues(CPLLCSDKDeviceSettings settings)
         {
-            _values[_extensionHost_N1] = settings.defHost;
-            _values[_extensionUsername_N2] = settings.defUsername;
-            _values[_extensionPassword_N3] = settings.defPassword;
+            _values[cExtensionHost] = settings.defHost;
+            _values[cExtensionUsername] = settings.defUsername;
+            _values[cExtensionPassword] = settings.defPassword;
         }
 
         /// <summary>The item's value, or null when it was never set.</summary>
