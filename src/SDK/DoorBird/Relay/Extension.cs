@@ -120,7 +120,7 @@ namespace SOLNOTEC.SDK.DoorBird.Relay
 				string xhost=Values.getString(CPLLCSDKConfigurationValues.cExtensionHost)?.Trim()??String.Empty;
 				string xusr=Values.getString(CPLLCSDKConfigurationValues.cExtensionUsername)?.Trim()??String.Empty;
 				string xpwd=Values.getString(CPLLCSDKConfigurationValues.cExtensionPassword)??String.Empty;
-				string cx=xhost+Resources.dash+xusr+Resources.dash+xpwd;
+				string connection=xhost+Resources.dash+xusr+Resources.dash+xpwd;
 				// With an empty host there is nothing to connect to; after Dispose no new
 				// connection may be started.
 				if(xhost==String.Empty || isDisposed)
@@ -133,11 +133,11 @@ namespace SOLNOTEC.SDK.DoorBird.Relay
 				{
 					// The same host, username and password joined together count as a connection
 					// already made, so applying the same settings again does not reconnect.
-					if(cx==lastConnection)
+					if(connection==lastConnection)
 					{
 						return;
 					}
-					lastConnection=cx;
+					lastConnection=connection;
 				}
 				// The reconnect runs off the configuration thread, so applying settings does not
 				// wait for the socket to disconnect and connect again.
@@ -145,10 +145,10 @@ namespace SOLNOTEC.SDK.DoorBird.Relay
 				{
 					try
 					{
-						SOLNOTECDeviceTCPSProperties ns=new SOLNOTECDeviceTCPSProperties();
-						ns.propHost=xhost;
-						ns.propUsername=xusr;
-						ns.propPassword=xpwd;
+						SOLNOTECDeviceTCPSProperties properties=new SOLNOTECDeviceTCPSProperties();
+						properties.propHost=xhost;
+						properties.propUsername=xusr;
+						properties.propPassword=xpwd;
 						// deviceLock also serializes button presses, so a relay call never runs
 						// while the device is being replaced.
 						lock(deviceLock)
@@ -160,7 +160,7 @@ namespace SOLNOTEC.SDK.DoorBird.Relay
 							}
 							Device.Disconnect();
 							Device.Dispose();
-							Device.Properties=ns;
+							Device.Properties=properties;
 							Device.Connect();
 							doorBird.Link(xhost,xusr,xpwd);
 						}
@@ -184,14 +184,14 @@ namespace SOLNOTEC.SDK.DoorBird.Relay
 			string[] list=buttonList.getValues(b);
 			// The relay id is the third configured field (description, type, id). A button with
 			// fewer fields sends an empty id.
-			string rly=list.Length>2?list[2]:String.Empty;
+			string relay=list.Length>2?list[2]:String.Empty;
 			// The relay call is made off the calling thread; its result goes to the error or
 			// feedback output once it returns.
 			ThreadPool.QueueUserWorkItem(_=>
 			{
 				lock(deviceLock)
 				{
-					EndResult result=doorBird.bell(rly);
+					EndResult result=doorBird.bell(relay);
 					if(result.err)
 					{
 						onError(result.errText);
@@ -234,7 +234,7 @@ namespace SOLNOTEC.SDK.DoorBird.Relay
 					// Create and other non-Update actions always check the login. An Update only
 					// checks it on the general device step, so saving other steps does not
 					// reconnect. A socket is started only when the login is not known to be wrong.
-					if((action!=DataDrivenConfigurationController.ApplyConfigurationAction.Update || (action==DataDrivenConfigurationController.ApplyConfigurationAction.Update && stepId==Resources.GeneralDeviceConfigurationStepId)) && !checkLogin())
+					if((action!=DataDrivenConfigurationController.ApplyConfigurationAction.Update || stepId==Resources.GeneralDeviceConfigurationStepId) && !checkLogin())
 					{
 						startDeviceSocket();
 					}
@@ -252,15 +252,15 @@ namespace SOLNOTEC.SDK.DoorBird.Relay
 		private bool checkLogin()
 		{
 			onConsole?.Invoke(Resources.device_socket_check);
-			bool? r=doorBird.checkLogin(Values.getString(CPLLCSDKConfigurationValues.cExtensionHost),Values.getString(CPLLCSDKConfigurationValues.cExtensionUsername),Values.getString(CPLLCSDKConfigurationValues.cExtensionPassword));
+			bool? login=doorBird.checkLogin(Values.getString(CPLLCSDKConfigurationValues.cExtensionHost),Values.getString(CPLLCSDKConfigurationValues.cExtensionUsername),Values.getString(CPLLCSDKConfigurationValues.cExtensionPassword));
 			// checkLogin on the station returns a three-way result. Only an explicit false counts
 			// as a failed login; null (no answer) is not reported as bad credentials.
-			bool r2=r==false && r!=null;
-			if(r2)
+			bool refused=login==false;
+			if(refused)
 			{
 				invalidUsernamePassword();
 			}
-			return r2;
+			return refused;
 		}
 
 		public override void onInitialize()
