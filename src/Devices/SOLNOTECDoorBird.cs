@@ -25,7 +25,7 @@ namespace SOLNOTEC.Devices
     /// </summary>
     private readonly object _httpLock = new object();
     private SOLNOTECDoorBirdRelays _relays;
-    private string _bha = String.Empty;
+    private string _build = String.Empty;
     /// <summary>
     /// Raised when the station answers 204 to a relay pulse.
     /// </summary>
@@ -37,7 +37,7 @@ namespace SOLNOTEC.Devices
     }
 
     public SOLNOTECDoorBirdRelays Relays { get => _relays; private set => _relays = value; }
-    public string Build { get => _bha; private set => _bha = value; }
+    public string Build { get => _build; private set => _build = value; }
 
     public override void Dispose()
     {
@@ -101,7 +101,7 @@ namespace SOLNOTEC.Devices
           _http.onException = onException;
         }
 
-        // Zero is passed where checkLogin passes 3.
+        // Zero is passed where checkLogin passes cCheckSeconds.
         if (!_http.Link("https://" + _host, 0, "application/json"))
         {
           // shouldnt throw, but make sure we warn invalid ip
@@ -155,7 +155,7 @@ namespace SOLNOTEC.Devices
         {
           http.onConsole = onConsole;
           // NOTE this could be InvalidIP or timeout, or bad network
-          if (!http.Link("https://" + host, 3, "application/json"))
+          if (!http.Link("https://" + host, cCheckSeconds, "application/json"))
             return null;
 
           http.AddBasicAuthentication(username, password);
@@ -195,7 +195,7 @@ namespace SOLNOTEC.Devices
         _polling.onConsole = console;
     } // setConsole
 
-    /// <summary>Checks for an cAlive connection to relay</summary>
+    /// <summary>Checks for an alive connection to relay</summary>
     private void polling_Timedout()
     {
       onConsole?.Invoke("SOLNOTECDoorBird.polling_Timedout");
@@ -280,13 +280,13 @@ namespace SOLNOTEC.Devices
     /// <summary>
     /// Only 200 counts as success; every other code raises its matching callback and returns false.
     /// </summary>
-    private bool pulseRelay_Post(string b)
+    private bool pulseRelay_Post(string action)
     {
-      onConsole?.Invoke("SOLNOTECDoorBird.pulseRelay_Post " + b);
+      onConsole?.Invoke("SOLNOTECDoorBird.pulseRelay_Post " + action);
 
       HttpStatusCode code = _http.Response?.StatusCode ?? HttpStatusCode.BadGateway;
 
-      onConsole?.Invoke(String.Format("{0}.{1} StatusCode:{2} {3}", "SOLNOTECDoorBird", b, (int)code, code));
+      onConsole?.Invoke(String.Format("{0}.{1} StatusCode:{2} {3}", "SOLNOTECDoorBird", action, (int)code, code));
 
       switch (code)
       {
@@ -304,7 +304,7 @@ namespace SOLNOTEC.Devices
           onInvalidIP?.Invoke();
           break;
         default:
-          onError?.Invoke(String.Format("{0}.{1} StatusCode:{2} {3}", "SOLNOTECDoorBird", b, (int)code, code));
+          onError?.Invoke(String.Format("{0}.{1} StatusCode:{2} {3}", "SOLNOTECDoorBird", action, (int)code, code));
           break;
       } // switch
 

@@ -55,9 +55,9 @@ namespace SOLNOTEC.Devices
 
       // Missing, short or null values give an empty relay, which pulseRelay rejects without a
       // request.
-      string cd = (values != null && values.Length > cRelay ? (values[cRelay] ?? String.Empty) : String.Empty).Trim();
+      string relay = (values != null && values.Length > cRelay ? (values[cRelay] ?? String.Empty) : String.Empty).Trim();
       // Queued on the thread pool because pulseRelay does blocking HTTP under the lock.
-      ThreadPool.QueueUserWorkItem(S => doorBird.pulseRelay(cd));
+      ThreadPool.QueueUserWorkItem(S => doorBird.pulseRelay(relay));
     } // setPress
   } // SOLNOTECDoorBirdRelays
 }
