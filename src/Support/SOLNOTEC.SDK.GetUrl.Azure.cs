@@ -78,7 +78,7 @@ namespace SOLNOTEC.Support
 
         private JObject pClaims = new JObject();
 
-        private System.Collections.Generic.List<Action> vQueue = new System.Collections.Generic.List<Action>();
+        private System.Collections.Generic.List<Action> pQueue = new System.Collections.Generic.List<Action>();
 
         private static double secondsNow()
         {
@@ -130,21 +130,21 @@ namespace SOLNOTEC.Support
         public string access()
         {
             onConsole?.Invoke("access()");            
-            string accessToken;
+            string bearer;
             System.Collections.Generic.List<Action> queue;
             lock (pLock)
             {
                 // pAccess may queue onError, onToken or onInvalidLogin; they run in pNotify once
                 // the lock is released, so a callback may call back into this object without
                 // deadlocking.
-                accessToken = pAccess();
-                queue = vQueue;
+                bearer = pAccess();
+                queue = pQueue;
                 // A fresh list is swapped in under the lock so callbacks queued by another thread
                 // after release land in the next batch.
-                vQueue = new System.Collections.Generic.List<Action>();
+                pQueue = new System.Collections.Generic.List<Action>();
             }
             pNotify(queue);
-            return accessToken;
+            return bearer;
         }
 
         string pAccess()
@@ -234,11 +234,11 @@ namespace SOLNOTEC.Support
         }
 
         double pTtl;
-        void accessRejection(SOLNOTECHttp response)
+        void armBackoff(SOLNOTECHttp http)
         {
             onConsole?.Invoke("pRejection()");            
             // A 429 answer starts the backoff at 300 seconds, anything else at 60.
-            int delay = (response != null && response.Answered && response.Response?.StatusCode == (HttpStatusCode)429) ? 300 : 60;
+            int delay = (http != null && http.Answered && http.Response?.StatusCode == (HttpStatusCode)429) ? 300 : 60;
             // Each further rejection doubles the step, capped at 900: for example 60, 120, 240,
             // 480, 900, 900.
             pBackoffDelay = pBackoffDelay <= 0 ? delay : Math.Min(900, Math.Max(delay, pBackoffDelay * 2));
@@ -265,7 +265,7 @@ namespace SOLNOTEC.Support
             var handler = onError;
             if (handler != null)
             {
-                vQueue.Add(() => handler(detail));
+                pQueue.Add(() => handler(detail));
             }
         }
 
@@ -366,7 +366,7 @@ namespace SOLNOTEC.Support
                 var handler = onToken;
                 if (handler != null)
                 {
-                    vQueue.Add(() => handler(issued));
+                    pQueue.Add(() => handler(issued));
                 }
             }
             return true;
@@ -471,7 +471,7 @@ namespace SOLNOTEC.Support
             queueError(detail);
             if (onInvalidLogin != null)
             {
-                vQueue.Add(onInvalidLogin);
+                pQueue.Add(onInvalidLogin);
             }
             return false;
         }
@@ -488,7 +488,7 @@ namespace SOLNOTEC.Support
             queueError("Login rejected: " + (http.Answered
                 ? string.Format("HTTP {0} {1}", (int?)http.Response?.StatusCode, detail)
                 : detail));
-            accessRejection(http);
+            armBackoff(http);
             return true;
         }
 
@@ -541,7 +541,7 @@ namespace SOLNOTEC.Support
                     pLastRejected = now;
                     if (onInvalidLogin != null)
                     {
-                        vQueue.Add(onInvalidLogin);
+                        pQueue.Add(onInvalidLogin);
                     }
                 }
                 return false;
@@ -558,7 +558,7 @@ namespace SOLNOTEC.Support
             // Arm the backoff unless the flow already armed it or locked out.
             if (!ok && !pBackoffQuiet)
             {
-                accessRejection(null);
+                armBackoff(null);
             }
             return ok;
         }
@@ -672,7 +672,7 @@ namespace SOLNOTEC.Support
                         if (error == "interaction_required" || error == "login_required")
                         {
                             queueError("Refusal token - portal intercepted and intervened, " + error + ": " + description + ", please try to login manually and follow the prompts, restart the server and associated applications");
-                            accessRejection(http);
+                            armBackoff(http);
                             return false;
                         }
                         return pLockOut("Login refused (" + description + ")");
@@ -698,7 +698,7 @@ namespace SOLNOTEC.Support
                             break;
                         }
                     }
-                    accessRejection(http);
+                    armBackoff(http);
                     queueError("Token exchange failed: " + (http.Answered
                         ? string.Format("HTTP {0}", (int?)http.Response?.StatusCode)
                         : "")
