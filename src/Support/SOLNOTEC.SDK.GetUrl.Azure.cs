@@ -1,6 +1,10 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Net;
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.RegularExpressions;
 using Newtonsoft.Json.Linq;
 
 namespace SOLNOTEC.Support
@@ -78,7 +82,7 @@ namespace SOLNOTEC.Support
 
         private JObject pClaims = new JObject();
 
-        private System.Collections.Generic.List<Action> pQueue = new System.Collections.Generic.List<Action>();
+        private List<Action> pQueue = new List<Action>();
 
         private static double secondsNow()
         {
@@ -131,7 +135,7 @@ namespace SOLNOTEC.Support
         {
             onConsole?.Invoke("access()");            
             string bearer;
-            System.Collections.Generic.List<Action> queue;
+            List<Action> queue;
             lock (pLock)
             {
                 // pAccess may queue onError, onToken or onInvalidLogin; they run in pNotify once
@@ -141,7 +145,7 @@ namespace SOLNOTEC.Support
                 queue = pQueue;
                 // A fresh list is swapped in under the lock so callbacks queued by another thread
                 // after release land in the next batch.
-                pQueue = new System.Collections.Generic.List<Action>();
+                pQueue = new List<Action>();
             }
             pNotify(queue);
             return bearer;
@@ -247,7 +251,7 @@ namespace SOLNOTEC.Support
             onConsole?.Invoke(string.Format("Status backoff {0}", pBackoffDelay));
         }
 
-        void pNotify(System.Collections.Generic.List<Action> queue)
+        void pNotify(List<Action> queue)
         {
             onConsole?.Invoke(string.Format("Notify {0}", queue.Count));            
             foreach (var callback in queue)
@@ -389,7 +393,7 @@ namespace SOLNOTEC.Support
                 // Base64url drops padding; this restores it to a multiple of four, for example a
                 // 22-character segment gets two '='.
                 p += new string('=', (4 - p.Length % 4) % 4);
-                return JObject.Parse(System.Text.Encoding.UTF8.GetString(System.Convert.FromBase64String(p)));
+                return JObject.Parse(Encoding.UTF8.GetString(Convert.FromBase64String(p)));
             }
             catch
             {
@@ -406,7 +410,7 @@ namespace SOLNOTEC.Support
                     "grant_type", "refresh_token",
                     "client_id", pClientId,
                     "refresh_token", pSaved,
-                    "scope", pScope), null, "application/x-www-form-urlencoded");
+                    "scope", pScope), null, cForm);
                 if (pApply(response))
                 {
                     return true;
@@ -433,7 +437,7 @@ namespace SOLNOTEC.Support
         static string pVerifier(int bytes)
         {
             byte[] b = new byte[bytes];
-            using (var rng = new System.Security.Cryptography.RNGCryptoServiceProvider())
+            using (var rng = new RNGCryptoServiceProvider())
             {
                 rng.GetBytes(b);
             }
@@ -450,7 +454,7 @@ namespace SOLNOTEC.Support
             var http = new SOLNOTECHttp(true, false);
             http.onConsole = onConsole;
             http.onException = onException;
-            http.Link("https://" + pHost + "/", timeout, "application/x-www-form-urlencoded");
+            http.Link("https://" + pHost + "/", timeout, cForm);
             if (pageAgent.Length > 0)
             {
                 http.AddDefaultHeader("User-Agent", pageAgent);
@@ -494,7 +498,7 @@ namespace SOLNOTEC.Support
 
         static JObject pExtract(string html)
         {
-            var match = System.Text.RegularExpressions.Regex.Match(html ?? string.Empty, @"var SETTINGS = ");
+            var match = Regex.Match(html ?? string.Empty, @"var SETTINGS = ");
             if (!match.Success)
             {
                 return null;
@@ -580,9 +584,9 @@ namespace SOLNOTEC.Support
                 string verifier = pVerifier(64);
                 string state = pVerifier(32);
                 string challenge;
-                using (var sha = System.Security.Cryptography.SHA256.Create())
+                using (var sha = SHA256.Create())
                 {
-                    challenge = CPLLCP256.base64Url(sha.ComputeHash(System.Text.Encoding.ASCII.GetBytes(verifier)));
+                    challenge = CPLLCP256.base64Url(sha.ComputeHash(Encoding.ASCII.GetBytes(verifier)));
                 }
 
                 using (var http = pHttp())
@@ -590,7 +594,7 @@ namespace SOLNOTEC.Support
                     string first = pAuthorizeUrl
                         + "?" + form("client_id", pClientId, "response_type", "code", "redirect_uri", pRedirectUri, "scope", pScope, "state", state, "code_challenge", challenge, "code_challenge_method", "S256", "response_mode", "query");
                     string html = http.getString(first, 1);
-                    if (this.pRejection(http, "authorize"))
+                    if (pRejection(http, "authorize"))
                     {
                         return false;
                     }
@@ -611,7 +615,7 @@ namespace SOLNOTEC.Support
                     // the page expects; other escapes are left uppercase.
                     string tokenized = Uri.EscapeDataString(tx).Replace("%2A", "%2a");
 
-                    var pageHeaders = new System.Collections.Generic.Dictionary<string, string>
+                    var pageHeaders = new Dictionary<string, string>
                     {
                         { "X-CSRF-TOKEN", exchange },
                         { "X-Requested-With", "XMLHttpRequest" },
@@ -621,8 +625,8 @@ namespace SOLNOTEC.Support
                     };
                     string result = http.postString("https://" + pHost + endpoint + "SelfAsserted?tx=" + tokenized + "&p=" + policy,
                         form("request_type", "RESPONSE", "signInName", pUsername, "password", pPassword),
-                        pageHeaders, "application/x-www-form-urlencoded");
-                    if (this.pRejection(http, "self-asserted"))
+                        pageHeaders, cForm);
+                    if (pRejection(http, "self-asserted"))
                     {
                         return false;
                     }
@@ -644,7 +648,7 @@ namespace SOLNOTEC.Support
 
                     // The confirmation answers with a redirect whose query carries the code.
                     http.getString("https://" + pHost + endpoint + "api/" + flow + "/confirmed?rememberMe=false&csrf_token=" + Uri.EscapeDataString(exchange) + "&tx=" + tokenized + "&p=" + policy, 1);
-                    if (this.pRejection(http, "confirmed"))
+                    if (pRejection(http, "confirmed"))
                     {
                         return false;
                     }
@@ -653,7 +657,7 @@ namespace SOLNOTEC.Support
                     {
                         // A 200 without a redirect is treated as an account still awaiting
                         // verification and locks out.
-                        if (http.Response?.StatusCode == (HttpStatusCode?)200)
+                        if (http.Response?.StatusCode == HttpStatusCode.OK)
                         {
                             return pLockOut("Account awaiting verification");
                         }
@@ -661,12 +665,12 @@ namespace SOLNOTEC.Support
                         return false;
                     }
                     string query = location.Query;
-                    string authorizationCode = System.Text.RegularExpressions.Regex.Match(query, @"[?&]code=([^&]+)").Groups[1].Value;
-                    string returned = System.Text.RegularExpressions.Regex.Match(query, @"[?&]state=([^&]+)").Groups[1].Value;
+                    string authorizationCode = Regex.Match(query, @"[?&]code=([^&]+)").Groups[1].Value;
+                    string returned = Regex.Match(query, @"[?&]state=([^&]+)").Groups[1].Value;
                     if (authorizationCode.Length == 0)
                     {
-                        string error = System.Text.RegularExpressions.Regex.Match(query, @"[?&]error=([^&]+)").Groups[1].Value;
-                        string description = System.Text.RegularExpressions.Regex.Match(query, @"[?&]error_description=([^&]+)").Groups[1].Value;
+                        string error = Regex.Match(query, @"[?&]error=([^&]+)").Groups[1].Value;
+                        string description = Regex.Match(query, @"[?&]error_description=([^&]+)").Groups[1].Value;
                         // Interaction or login-required errors back off instead of locking out,
                         // since the credentials themselves were accepted.
                         if (error == "interaction_required" || error == "login_required")
@@ -687,8 +691,8 @@ namespace SOLNOTEC.Support
                     // Retry the code exchange up to three times while the failure looks transient.
                     for (int attempt = 0; attempt < 3; attempt++)
                     {
-                        result = http.postString(pTokenUrl, form("grant_type", "authorization_code", "client_id", pClientId, "code", Uri.UnescapeDataString(authorizationCode), "redirect_uri", pRedirectUri, "code_verifier", verifier), null, "application/x-www-form-urlencoded");
-                        if (this.pApply(result))
+                        result = http.postString(pTokenUrl, form("grant_type", "authorization_code", "client_id", pClientId, "code", Uri.UnescapeDataString(authorizationCode), "redirect_uri", pRedirectUri, "code_verifier", verifier), null, cForm);
+                        if (pApply(result))
                         {
                             return true;
                         }
