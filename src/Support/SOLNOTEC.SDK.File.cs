@@ -99,7 +99,7 @@ namespace SOLNOTEC.Support
                     // "nameOfFile.Guid.tmp" exactly; anything else sharing the
                     // prefix is a real file, not a temp.
                     if (name.Length != fileName.Length + 1 + 32 + tempExtension.Length) { continue; }
-                    if (!name.StartsWith(fileName + ".", System.StringComparison.Ordinal)) { continue; }
+                    if (!name.StartsWith(fileName + ".", StringComparison.Ordinal)) { continue; }
                     Guid unused;
                     if (!Guid.TryParseExact(name.Substring(fileName.Length + 1, 32), "N", out unused)) { continue; }
                     try
@@ -156,12 +156,12 @@ namespace SOLNOTEC.Support
             {
                 // Files ending in the temp extension, in any case, are left out so callers never
                 // see a half-written file.
-                if (path.EndsWith(tempExtension, System.StringComparison.OrdinalIgnoreCase)) { continue; }
+                if (path.EndsWith(tempExtension, StringComparison.OrdinalIgnoreCase)) { continue; }
                 fileNames[count++] = Path.GetFileName(path);
             }
             // The array is trimmed to the names actually kept before sorting.
             Array.Resize(ref fileNames, count);
-            Array.Sort<string>(fileNames, StringComparer.Ordinal);
+            Array.Sort(fileNames, StringComparer.Ordinal);
             return fileNames;
         }
     }
